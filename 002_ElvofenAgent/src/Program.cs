@@ -11,6 +11,7 @@ using Elvofen.Agent.Dns;
 using Elvofen.Agent.Iis;
 using Elvofen.Agent.Management;
 using Elvofen.Agent.Services;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Http.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
@@ -60,7 +61,7 @@ builder.Services.AddProblemDetails();
 builder.Services.AddDataProtection()
     .SetApplicationName("Elvofen.Agent")
     .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataDirectory, "keys")))
-    .ProtectKeysWithDpapi(machineLevel: true);
+    .ProtectKeysWithDpapi(protectToLocalMachine: true);
 
 var databasePath = Path.Combine(dataDirectory, "agent.db");
 builder.Services.AddDbContext<AgentDbContext>(o => o.UseSqlite($"Data Source={databasePath}"),

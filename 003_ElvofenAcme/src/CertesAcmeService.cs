@@ -77,13 +77,13 @@ public sealed class CertesAcmeService : IAcmeService
         var context = new AcmeContext(new Uri(request.DirectoryUrl), KeyFactory.FromPem(request.AccountKeyPem));
         var domains = request.Domains.ToList();
 
-        log(LogLevelKind.Normal, $"Creating order for {string.Join(", ", domains)} at {request.DirectoryUrl}");
+        log(LogLevelKind.Info, $"Creating order for {string.Join(", ", domains)} at {request.DirectoryUrl}");
         var order = await CreateOrderAsync(context, request, domains, log).ConfigureAwait(false);
 
         ct.ThrowIfCancellationRequested();
         await CompleteAuthorizationsAsync(context, order, responder, log, ct).ConfigureAwait(false);
 
-        log(LogLevelKind.Normal, $"All identifiers validated. Finalizing the order with a new {request.KeyType} key.");
+        log(LogLevelKind.Info, $"All identifiers validated. Finalizing the order with a new {request.KeyType} key.");
         var certificateKey = CreateKey(request.KeyType);
         var csr = new CsrInfo
         {
@@ -94,7 +94,7 @@ public sealed class CertesAcmeService : IAcmeService
         var certificateChain = await order.Generate(csr, certificateKey, request.PreferredChain, 60).ConfigureAwait(false);
 
         var issued = BuildIssuedCertificate(certificateChain, certificateKey);
-        log(LogLevelKind.Normal, $"Certificate issued: thumbprint {issued.Thumbprint}, valid {issued.NotBefore:u} to {issued.NotAfter:u}");
+        log(LogLevelKind.Info, $"Certificate issued: thumbprint {issued.Thumbprint}, valid {issued.NotBefore:u} to {issued.NotAfter:u}");
         return issued;
     }
 
@@ -199,7 +199,7 @@ public sealed class CertesAcmeService : IAcmeService
                 // need no challenge and are left out of cleanup.
                 if (resource.Status == AuthorizationStatus.Valid)
                 {
-                    log(LogLevelKind.Normal, $"{domain}: already authorized");
+                    log(LogLevelKind.Info, $"{domain}: already authorized");
                     continue;
                 }
 
@@ -218,7 +218,7 @@ public sealed class CertesAcmeService : IAcmeService
                 var info = new PendingChallenge(responder.Type, domain, resource.Wildcard ?? false,
                     challengeContext.Token, challengeContext.KeyAuthz, context.AccountKey.DnsTxt(challengeContext.Token));
 
-                log(LogLevelKind.Normal, $"{domain}: preparing {responder.Type} challenge");
+                log(LogLevelKind.Info, $"{domain}: preparing {responder.Type} challenge");
                 await responder.PrepareAsync(info, ct).ConfigureAwait(false);
                 pending.Add((authorization, challengeContext, info));
             }
@@ -235,7 +235,7 @@ public sealed class CertesAcmeService : IAcmeService
             foreach (var (authorization, challenge, info) in pending)
             {
                 ct.ThrowIfCancellationRequested();
-                log(LogLevelKind.Normal, $"{info.Domain}: asking the CA to validate");
+                log(LogLevelKind.Info, $"{info.Domain}: asking the CA to validate");
                 await challenge.Validate().ConfigureAwait(false);
                 await WaitForAuthorizationAsync(authorization, challenge, info.Domain, log, ct).ConfigureAwait(false);
             }
@@ -273,7 +273,7 @@ public sealed class CertesAcmeService : IAcmeService
             switch (resource.Status)
             {
                 case AuthorizationStatus.Valid:
-                    log(LogLevelKind.Normal, $"{domain}: validated");
+                    log(LogLevelKind.Info, $"{domain}: validated");
                     return;
                 case AuthorizationStatus.Pending:
                     await Task.Delay(PollInterval, ct).ConfigureAwait(false);

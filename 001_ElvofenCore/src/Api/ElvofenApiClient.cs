@@ -10,8 +10,8 @@ public sealed record UpdateStatus(
     string? DownloadUrl,
     string? ChangesUrl,
     IReadOnlyList<AgentRelease> NewReleases,
-    DateTimeOffset? CheckedAt,
-    string? Error
+    DateTimeOffset? CheckedAt = null,
+    string? Error = null
 );
 
 /// <summary>

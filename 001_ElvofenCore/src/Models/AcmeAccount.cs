@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Elvofen.Core.Protection;
 
 namespace Elvofen.Core.Models;
 

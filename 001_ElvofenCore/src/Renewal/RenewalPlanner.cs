@@ -35,16 +35,16 @@ public static class RenewalPlanner
     /// <see cref="DefaultRemainingLifetimePercent"/>.
     /// </remarks>
     public static DateTimeOffset CalculateNextRenewal(
-        ManagedCertificate certificate, RenewalWindow? ariWindow, Random? random = null)
+        ManagedCertificate certificate, RenewalWindow? ariWindow = null, Random? random = null)
     {
         // A certificate with either bound missing has no lifetime to measure, so it is due
         // immediately.
         if (certificate.NotBefore is not { } notBefore || certificate.NotAfter is not { } notAfter)
             return DateTimeOffset.UtcNow; // Not issued yet.
 
-        // The ARI window is only honoured in AutomatedWindow mode, and an empty or inverted window
+        // The ARI window is only honoured in Ari mode, and an empty or inverted window
         // is ignored so the percentage rule takes over.
-        if (certificate.RenewalMode == RenewalMode.AutomatedWindow
+        if (certificate.RenewalMode == RenewalMode.Ari
             && ariWindow is { End: var ariEnd, Start: var ariStart } && ariEnd > ariStart)
         {
             var span = ariEnd - ariStart;

@@ -65,7 +65,7 @@ internal static class LegacyDeploymentUpgrade
         {
             tasks.Add(new DeploymentTask
             {
-                Kind = DeploymentTaskKind.WindowsStore,
+                Kind = DeploymentTaskKind.CertificateStore,
                 StoreName = store,
                 RemoveSuperseded = removeSuperseded,
             });
@@ -75,7 +75,7 @@ internal static class LegacyDeploymentUpgrade
             {
                 tasks.Add(new DeploymentTask
                 {
-                    Kind = DeploymentTaskKind.IisBinding,
+                    Kind = DeploymentTaskKind.IisBindings,
                     StoreName = store,
                     IisMode = iisMode,
                     IisSiteId = iisSiteId,
@@ -85,9 +85,9 @@ internal static class LegacyDeploymentUpgrade
             }
         }
         if (!string.IsNullOrWhiteSpace(pfxPath))
-            tasks.Add(new DeploymentTask { Kind = DeploymentTaskKind.PfxExport, Path = pfxPath });
+            tasks.Add(new DeploymentTask { Kind = DeploymentTaskKind.ExportPfx, Path = pfxPath });
         if (!string.IsNullOrWhiteSpace(pemDirectory))
-            tasks.Add(new DeploymentTask { Kind = DeploymentTaskKind.PemExport, Path = pemDirectory });
+            tasks.Add(new DeploymentTask { Kind = DeploymentTaskKind.ExportPem, Path = pemDirectory });
 
         return tasks;
     }

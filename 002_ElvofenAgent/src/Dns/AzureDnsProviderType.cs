@@ -20,10 +20,10 @@ public sealed class AzureDnsProviderType : IDnsProviderType
             [
                 new DnsProviderField("tenantId", "Tenant ID"),
                 new DnsProviderField("clientId", "Client (application) ID"),
-                new DnsProviderField("clientSecret", "Client secret", Secret: true),
+                new DnsProviderField("clientSecret", "Client secret", IsSecret: true),
                 new DnsProviderField("subscriptionId", "Subscription ID"),
                 new DnsProviderField("resourceGroup", "Resource group"),
-                new DnsProviderField("zone", "Zone name", Required: false, Help: "Optional. If empty, the longest matching zone in the resource group is used.")
+                new DnsProviderField("zone", "Zone name", IsRequired: false, Help: "Optional. If empty, the longest matching zone in the resource group is used.")
             ]);
     }
 

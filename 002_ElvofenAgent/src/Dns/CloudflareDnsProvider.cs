@@ -17,13 +17,13 @@ public sealed class CloudflareDnsProviderType : IDnsProviderType
         // renaming it there too.
         Definition = new DnsProviderDefinition(
             Id: "cloudflare",
-            DisplayName: "Cloudflare",
+            Name: "Cloudflare",
             Description: "Uses a Cloudflare API token with the Zone:Read and DNS:Edit permissions.",
             Fields: new[]
             {
-                new DnsProviderField("apiToken", "API token", Required: true, Secret: true),
-                new DnsProviderField("zoneId", "Zone ID", Required: false, Secret: false,
-                    Hint: "Optional. If empty, the zone is looked up by name.")
+                new DnsProviderField("apiToken", "API token", IsRequired: true, IsSecret: true),
+                new DnsProviderField("zoneId", "Zone ID", IsRequired: false, IsSecret: false,
+                    Help: "Optional. If empty, the zone is looked up by name.")
             });
     }
 
@@ -33,7 +33,7 @@ public sealed class CloudflareDnsProviderType : IDnsProviderType
     /// Each provider gets its own client from the factory, because the constructor overwrites
     /// BaseAddress and the Authorization header on it.
     /// </summary>
-    public IDnsProvider Create(IReadOnlyDictionary<string, string?> values) =>
+    public IDnsProvider Create(IReadOnlyDictionary<string, string> values) =>
         new CloudflareDnsProvider(
             _httpFactory.CreateClient(nameof(CloudflareDnsProvider)),
             DnsValues.Required(values, "apiToken"),

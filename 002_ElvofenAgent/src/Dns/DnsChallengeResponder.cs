@@ -20,7 +20,7 @@ public sealed class DnsChallengeResponder : IChallengeResponder
         _propagation = propagation;
     }
 
-    public ChallengeType Type => ChallengeType.Dns;
+    public ChallengeType Type => ChallengeType.Dns01;
 
     /// <summary>
     /// Names are not lowercased here; WaitUntilReadyAsync compares them case-insensitively instead.

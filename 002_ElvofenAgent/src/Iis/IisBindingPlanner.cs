@@ -21,7 +21,7 @@ public static class IisBindingPlanner
         var warnings = new List<string>();
 
         // Off yields an empty plan with no warnings.
-        if (mode == IisDeploymentMode.Off)
+        if (mode == IisDeploymentMode.None)
             return new IisBindingPlan(actions, warnings);
 
         foreach (var site in sites)
@@ -29,9 +29,9 @@ public static class IisBindingPlanner
             // SelectedSite limits hostname matches to the chosen site unless
             // updateAllMatchingSites is set; ManualBindings matches on every site; other modes
             // match none.
-            var inScope = mode == IisDeploymentMode.SelectedSite
+            var inScope = mode == IisDeploymentMode.AddOrUpdateSiteBindings
                 ? site.Id == siteId || updateAllMatchingSites
-                : mode == IisDeploymentMode.ManualBindings;
+                : mode == IisDeploymentMode.UpdateMatchingBindings;
             foreach (var binding in site.Bindings.Where(b => b.IsHttps))
             {
                 // Checked first, so a binding already on the new certificate is never touched
@@ -53,7 +53,7 @@ public static class IisBindingPlanner
             }
         }
 
-        if (mode == IisDeploymentMode.SelectedSite)
+        if (mode == IisDeploymentMode.AddOrUpdateSiteBindings)
         {
             var target = sites.FirstOrDefault(s => s.Id == siteId);
             if (target is null)

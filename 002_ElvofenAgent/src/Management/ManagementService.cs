@@ -475,7 +475,7 @@ public sealed partial class ManagementService(IServiceScopeFactory scopes, IHttp
         string? Get(string key) => s.TryGetValue(key, out string? value) ? value : null;
 
         return new ManagementStatus(
-            Enrolled: Get("Management.AgentId") is not null,
+            IsEnrolled: Get("Management.AgentId") is not null,
             ServerUrl: PortalUrl,
             AgentId: Guid.TryParse(Get("Management.AgentId"), out Guid id) ? id : null,
             OrganizationName: Get("Management.OrganizationName"),

@@ -51,9 +51,9 @@ internal static class DeploymentTaskSettings
                 Arguments = Clean(task.Arguments),
                 TimeoutSeconds = Math.Clamp(task.TimeoutSeconds, 5, 3600),
                 ServiceName = Clean(task.ServiceName),
-                PrivateKeyAccounts = task.Kind == DeploymentTaskKind.PrivateKeyPermissions ? CleanAccounts(task.PrivateKeyAccounts) : null,
-                ExchangeServices = task.Kind == DeploymentTaskKind.ExchangeCertificate ? string.Join(",", ExchangeServiceNames.Parse(task.ExchangeServices)) : null,
-                SqlInstance = task.Kind == DeploymentTaskKind.SqlServerCertificate ? (SqlServerInstance.Normalize(task.SqlInstance) is { } i && i != "MSSQLSERVER" ? i : null) : null,
+                PrivateKeyAccounts = task.Kind == DeploymentTaskKind.CertificateStore ? CleanAccounts(task.PrivateKeyAccounts) : null,
+                ExchangeServices = task.Kind == DeploymentTaskKind.Exchange ? string.Join(",", ExchangeServiceNames.Parse(task.ExchangeServices)) : null,
+                SqlInstance = task.Kind == DeploymentTaskKind.SqlServer ? (SqlServerInstance.Normalize(task.SqlInstance) is { } i && i != "MSSQLSERVER" ? i : null) : null,
                 RestartSqlServer = task.RestartSqlServer,
                 LastRunAt = current?.LastRunAt,
                 LastOutcome = current?.LastOutcome,
@@ -96,10 +96,10 @@ internal static class DeploymentTaskSettings
 
         switch (task.Kind)
         {
-            case DeploymentTaskKind.IisBinding when task.HttpsPort is < 1 or > 65535:
+            case DeploymentTaskKind.IisBindings when task.HttpsPort is < 1 or > 65535:
                 throw new ArgumentException($"{where}: the HTTPS port must be between 1 and 65535."); 
 
-            case DeploymentTaskKind.PrivateKeyPermissions:
+            case DeploymentTaskKind.CertificateStore:
                 if (task.PrivateKeyAccounts is { Length: > 1000 })
                     throw new ArgumentException($"{where}: the list of accounts can be at most 1000 characters.");
                 // Resolving each account here rejects names Windows doesn't know when the task is
@@ -109,13 +109,13 @@ internal static class DeploymentTaskSettings
 
             // Parsing inside the guard lets a parse error surface with the task's position before
             // the empty check.
-            case DeploymentTaskKind.ExchangeCertificate when Wrap(where, () => ExchangeServiceNames.Parse(task.ExchangeServices)).Count == 0:
+            case DeploymentTaskKind.Exchange when Wrap(where, () => ExchangeServiceNames.Parse(task.ExchangeServices)).Count == 0:
                 throw new ArgumentException($"{where}: choose at least one Exchange service.");
 
-            case DeploymentTaskKind.SqlServerCertificate when SqlServerInstance.Normalize(task.SqlInstance) is { Length: > 100 }:
+            case DeploymentTaskKind.SqlServer when SqlServerInstance.Normalize(task.SqlInstance) is { Length: > 100 }:
                 throw new ArgumentException($"{where}: the instance name is too long.");
 
-            case DeploymentTaskKind.ExportPfx or DeploymentTaskKind.ExportPem or DeploymentTaskKind.Script or DeploymentTaskKind.Program
+            case DeploymentTaskKind.ExportPfx or DeploymentTaskKind.ExportPem or DeploymentTaskKind.PowerShell or DeploymentTaskKind.RunProgram
                 when string.IsNullOrWhiteSpace(task.Path):
                 throw new ArgumentException($"{where}: a path is required.");
 
@@ -133,7 +133,7 @@ internal static class DeploymentTaskSettings
         catch (ArgumentException e) { throw new ArgumentException($"{where}: {e.Message}", e); }
     }
 
-    private static bool HasPassword(DeploymentTaskKind kind) => kind is DeploymentTaskKind.ExportPfx or DeploymentTaskKind.ImportPfx;
+    private static bool HasPassword(DeploymentTaskKind kind) => kind is DeploymentTaskKind.ExportPfx or DeploymentTaskKind.IisCentralStore;
 
     private static string? CleanAccounts(string? accounts)
     {

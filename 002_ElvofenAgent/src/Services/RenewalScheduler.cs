@@ -64,7 +64,7 @@ public sealed class RenewalScheduler : BackgroundService
             // 06:00, or never, are queried.
             var ariCutoff = now - options.Value.AriCheckInterval;
             var dueForAri = await db.Certificates
-                .Where(c => c.AutoRenew && c.RenewalMode == RenewalMode.AutoAri
+                .Where(c => c.AutoRenew && c.RenewalMode == RenewalMode.Ari
                             && c.AriCertificateId != null
                             && (c.LastAriCheck == null || c.LastAriCheck < ariCutoff))
                 .ToListAsync(ct);

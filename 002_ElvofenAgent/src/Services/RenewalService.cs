@@ -283,7 +283,7 @@ public sealed class RenewalService
     {
         // Only automatic renewal uses the CA's window; other modes keep the lifetime-based
         // schedule.
-        if (certificate.RenewalMode != RenewalMode.Automatic || certificate.AriCertificateId is null) return null;
+        if (certificate.RenewalMode != RenewalMode.Ari || certificate.AriCertificateId is null) return null;
         try
         {
             return await _acme.GetRenewalWindowAsync(directoryUrl, accountKey, certificate.AriCertificateId, ct);

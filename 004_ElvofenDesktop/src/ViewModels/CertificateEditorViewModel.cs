@@ -248,14 +248,14 @@ public sealed partial class CertificateEditorViewModel : ObservableObject
     private RenewalMode _renewalMode;
     [ObservableProperty] private int _renewWhenRemainingLifetimePercent;
 
-    public bool IsHttpChallenge => ChallengeType == ChallengeType.Http;
-    public bool IsDnsChallenge => ChallengeType == ChallengeType.Dns;
+    public bool IsHttpChallenge => ChallengeType == ChallengeType.Http01;
+    public bool IsDnsChallenge => ChallengeType == ChallengeType.Dns01;
     /// <summary>
     /// Webroot settings apply only to HTTP validation in file-path mode, so this depends on both
     /// properties and is notified from each.
     /// </summary>
-    public bool IsWebrootMode => IsHttpChallenge && HttpChallengeMode == HttpChallengeMode.FilePath;
-    public bool IsPercentageMode => RenewalMode == RenewalMode.PercentageThreshold;
+    public bool IsWebrootMode => IsHttpChallenge && HttpChallengeMode == HttpChallengeMode.Webroot;
+    public bool IsPercentageMode => RenewalMode == RenewalMode.LifetimePercentage;
 
     /// <summary>
     /// Builds a <see cref="ManagedCertificate"/> carrying the editor's current

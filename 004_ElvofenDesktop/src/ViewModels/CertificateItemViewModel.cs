@@ -26,9 +26,9 @@ public sealed class CertificateItemViewModel
 
     public string Summary => Health switch
     {
-        CertificateHealth.Unknown => "Not requested yet",
+        CertificateHealth.NotRequested => "Not requested yet",
         CertificateHealth.Expired => $"Expired {Model.NotAfter?.ToLocalTime():yyyy-MM-dd}",
-        CertificateHealth.Failed => "Last renewal failed",
+        CertificateHealth.Error => "Last renewal failed",
         CertificateHealth.RenewalDue => "Renewal due",
         _ => $"Expires {Model.NotAfter?.ToLocalTime():yyyy-MM-dd} ({DaysLeft} days)"
     };

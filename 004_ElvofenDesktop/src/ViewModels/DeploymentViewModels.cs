@@ -13,30 +13,30 @@ public sealed partial class DeploymentTaskViewModel : ObservableObject
     public static IReadOnlyList<DeploymentTaskKindOption> Kinds { get; } =
     [
         new(DeploymentTaskKind.CertificateStore, "Windows certificate store", "Import into the Local Machine store, for IIS and other Windows services.", "\uE72E"),
-        new(DeploymentTaskKind.IisBinding, "IIS bindings", "Point https bindings at the new certificate. Needs a certificate store task first.", "\uE774"),
-        new(DeploymentTaskKind.PfxFile, "Export PFX", "Write a .pfx file, optionally with a password. Paths can be network shares.", "\uE7B8"),
-        new(DeploymentTaskKind.PemFiles, "Export PEM files", "Write cert, chain, fullchain and key PEM files, for software outside the Windows store.", "\uE8A5"),
+        new(DeploymentTaskKind.IisBindings, "IIS bindings", "Point https bindings at the new certificate. Needs a certificate store task first.", "\uE774"),
+        new(DeploymentTaskKind.ExportPfx, "Export PFX", "Write a .pfx file, optionally with a password. Paths can be network shares.", "\uE7B8"),
+        new(DeploymentTaskKind.ExportPem, "Export PEM files", "Write cert, chain, fullchain and key PEM files, for software outside the Windows store.", "\uE8A5"),
         new(DeploymentTaskKind.PowerShell, "PowerShell script", "Run a .ps1 script. Certificate details are in ELVOFEN_* environment variables.", "\uE756"),
-        new(DeploymentTaskKind.Program, "Run program", "Run an executable or batch file with arguments and ELVOFEN_* environment variables.", "\uE768"),
+        new(DeploymentTaskKind.RunProgram, "Run program", "Run an executable or batch file with arguments and ELVOFEN_* environment variables.", "\uE768"),
         new(DeploymentTaskKind.RestartService, "Restart service", "Restart a Windows service so it loads the new certificate.", "\uE72C"),
-        new(DeploymentTaskKind.CentralCertificateStore, "IIS Central Certificate Store", "Write a .pfx for each domain into the shared folder IIS web farms load certificates from.", "\uE8B7"),
+        new(DeploymentTaskKind.IisCentralStore, "IIS Central Certificate Store", "Write a .pfx for each domain into the shared folder IIS web farms load certificates from.", "\uE8B7"),
         new(DeploymentTaskKind.Exchange, "Exchange Server", "Enable the certificate for Exchange's IIS, SMTP, IMAP and POP services. Needs an RSA key.", "\uE715"),
-        new(DeploymentTaskKind.Sql, "SQL Server", "Use the certificate for encrypted connections to a SQL Server instance. Needs an RSA key.", "\uE81E"),
+        new(DeploymentTaskKind.SqlServer, "SQL Server", "Use the certificate for encrypted connections to a SQL Server instance. Needs an RSA key.", "\uE81E"),
     ];
 
     /// <summary>The stores offered as choices; the last entry lets any other store be typed in.</summary>
     public static IReadOnlyList<StoreOption> Stores { get; } =
     [
-        new(Name: "My", Label: "Personal (My)", Hint: "The usual choice. IIS and most Windows services find certificates here."),
-        new(Name: "WebHosting", Label: "Web Hosting", Hint: "For IIS servers with many certificates: IIS loads them only when they're needed. Only IIS uses this store."),
-        new(Name: "", Label: "Another store…", Hint: "Type the store's name as Windows knows it, for example Remote Desktop."),
+        new(Name: "My", Display: "Personal (My)", Hint: "The usual choice. IIS and most Windows services find certificates here."),
+        new(Name: "WebHosting", Display: "Web Hosting", Hint: "For IIS servers with many certificates: IIS loads them only when they're needed. Only IIS uses this store."),
+        new(Name: "", Display: "Another store…", Hint: "Type the store's name as Windows knows it, for example Remote Desktop."),
     ];
 
     /// <summary>The ways a task can apply to site bindings.</summary>
     public static IReadOnlyList<IisModeOption> IisModes { get; } =
     [
-        new(IisDeploymentMode.Add, "Add and update bindings on a site"),
-        new(IisDeploymentMode.UpdateOnly, "Only update existing bindings"),
+        new(IisDeploymentMode.AddOrUpdateSiteBindings, "Add and update bindings on a site"),
+        new(IisDeploymentMode.UpdateMatchingBindings, "Only update existing bindings"),
     ];
 
     /// <summary>
@@ -69,7 +69,7 @@ public sealed partial class DeploymentTaskViewModel : ObservableObject
         RemoveSuperseded = task.RemoveSuperseded;
 
         // A task with no mode set is edited as Add, so saving it writes Add.
-        IisMode = task.IisMode == IisDeploymentMode.Unknown ? IisDeploymentMode.Add : task.IisMode;
+        IisMode = task.IisMode == IisDeploymentMode.None ? IisDeploymentMode.AddOrUpdateSiteBindings : task.IisMode;
         IisSiteId = task.IisSiteId;
         HttpsPort = task.HttpsPort;
         UpdateAllMatchingSites = task.UpdateAllMatchingSites;
@@ -274,14 +274,14 @@ public sealed partial class DeploymentTaskViewModel : ObservableObject
     }
 
     public bool IsStore => Kind == DeploymentTaskKind.CertificateStore;
-    public bool IsIis => Kind == DeploymentTaskKind.IisBinding;
-    public bool IsPfx => Kind == DeploymentTaskKind.PfxFile;
-    public bool IsPem => Kind == DeploymentTaskKind.PemFiles;
-    public bool IsScript => Kind is DeploymentTaskKind.PowerShell or DeploymentTaskKind.Program;
+    public bool IsIis => Kind == DeploymentTaskKind.IisBindings;
+    public bool IsPfx => Kind == DeploymentTaskKind.ExportPfx;
+    public bool IsPem => Kind == DeploymentTaskKind.ExportPem;
+    public bool IsScript => Kind is DeploymentTaskKind.PowerShell or DeploymentTaskKind.RunProgram;
     public bool IsService => Kind == DeploymentTaskKind.RestartService;
-    public bool IsCentralStore => Kind == DeploymentTaskKind.CentralCertificateStore;
+    public bool IsCentralStore => Kind == DeploymentTaskKind.IisCentralStore;
     public bool IsExchange => Kind == DeploymentTaskKind.Exchange;
-    public bool IsSql => Kind == DeploymentTaskKind.Sql;
+    public bool IsSql => Kind == DeploymentTaskKind.SqlServer;
 
     /// <summary>Whether the task works with a certificate store.</summary>
     public bool UsesStore => IsStore || IsIis;
@@ -298,7 +298,7 @@ public sealed partial class DeploymentTaskViewModel : ObservableObject
     /// Only Add mode targets a specific site. Update-only changes matching bindings wherever they
     /// are.
     /// </summary>
-    public bool NeedsSite => IsIis && IisMode == IisDeploymentMode.Add;
+    public bool NeedsSite => IsIis && IisMode == IisDeploymentMode.AddOrUpdateSiteBindings;
 
     /// <summary>
     /// These are the kinds whose deployment leaves the previous certificate in a store that can be
@@ -317,18 +317,18 @@ public sealed partial class DeploymentTaskViewModel : ObservableObject
     /// <summary>What the path box is for, since it means a program, a folder or a PFX file.</summary>
     public string PathLabel => Kind switch
     {
-        DeploymentTaskKind.PfxFile => "PFX file",
-        DeploymentTaskKind.PemFiles => "Folder",
-        DeploymentTaskKind.CentralCertificateStore => "Folder (optional)",
+        DeploymentTaskKind.ExportPfx => "PFX file",
+        DeploymentTaskKind.ExportPem => "Folder",
+        DeploymentTaskKind.IisCentralStore => "Folder (optional)",
         DeploymentTaskKind.PowerShell => "Script (.ps1)",
         _ => "Program",
     };
 
     public string PathHint => Kind switch
     {
-        DeploymentTaskKind.PfxFile => "For example D:\\certs\\site.pfx or \\\\fileserver\\certs\\site.pfx. Environment variables like %ProgramData% are expanded.",
-        DeploymentTaskKind.PemFiles => "cert.pem, chain.pem, fullchain.pem and privkey.pem are written here.",
-        DeploymentTaskKind.CentralCertificateStore => "Leave empty to use the folder set up in IIS Manager under Centralized Certificates, or enter one, for example \\\\fileserver\\certs. A network share must let this computer's account write to it.",
+        DeploymentTaskKind.ExportPfx => "For example D:\\certs\\site.pfx or \\\\fileserver\\certs\\site.pfx. Environment variables like %ProgramData% are expanded.",
+        DeploymentTaskKind.ExportPem => "cert.pem, chain.pem, fullchain.pem and privkey.pem are written here.",
+        DeploymentTaskKind.IisCentralStore => "Leave empty to use the folder set up in IIS Manager under Centralized Certificates, or enter one, for example \\\\fileserver\\certs. A network share must let this computer's account write to it.",
         DeploymentTaskKind.PowerShell => "Runs with -NoProfile -ExecutionPolicy Bypass as the agent's account (LocalSystem). It must exit with code 0.",
         _ => "An .exe, .cmd or .bat file. It runs as the agent's account (LocalSystem) and must exit with code 0.",
     };
@@ -340,13 +340,13 @@ public sealed partial class DeploymentTaskViewModel : ObservableObject
     public string Summary => Kind switch
     {
         DeploymentTaskKind.CertificateStore => $@"LocalMachine\{(string.IsNullOrWhiteSpace(StoreName) ? "My" : StoreName)}",
-        DeploymentTaskKind.IisBinding => IisMode == IisDeploymentMode.Add
+        DeploymentTaskKind.IisBindings => IisMode == IisDeploymentMode.AddOrUpdateSiteBindings
             ? $"Add and update site bindings on port {HttpsPort}{(UpdateAllMatchingSites ? ", and matching bindings on all sites" : "")}"
             : "Update matching bindings",
         DeploymentTaskKind.RestartService => string.IsNullOrWhiteSpace(ServiceName) ? "No service set" : ServiceName,
-        DeploymentTaskKind.CentralCertificateStore => string.IsNullOrWhiteSpace(Path) ? "The folder set up in IIS" : Path,
+        DeploymentTaskKind.IisCentralStore => string.IsNullOrWhiteSpace(Path) ? "The folder set up in IIS" : Path,
         DeploymentTaskKind.Exchange => ExchangeServices.Length == 0 ? "No services selected" : ExchangeServices.Replace(",", ", "),
-        DeploymentTaskKind.Sql => $"{(string.IsNullOrWhiteSpace(SqlInstance) ? "Default instance" : SqlInstance.Trim())}{(RestartSqlServer ? ", restarted" : ", not restarted")}",
+        DeploymentTaskKind.SqlServer => $"{(string.IsNullOrWhiteSpace(SqlInstance) ? "Default instance" : SqlInstance.Trim())}{(RestartSqlServer ? ", restarted" : ", not restarted")}",
         _ => string.IsNullOrWhiteSpace(Path) ? "No path set" : Path,
     };
 
@@ -361,7 +361,7 @@ public sealed partial class DeploymentTaskViewModel : ObservableObject
     public Controls.BadgeKind OutcomeKind => _original.LastOutcome switch
     {
         DeploymentTaskOutcome.Succeeded => Controls.BadgeKind.Ok,
-        DeploymentTaskOutcome.SucceededWithErrors => Controls.BadgeKind.Warn,
+        DeploymentTaskOutcome.FailedIgnored => Controls.BadgeKind.Warn,
         DeploymentTaskOutcome.Failed => Controls.BadgeKind.Bad,
         _ => Controls.BadgeKind.Off,
     };
@@ -373,7 +373,7 @@ public sealed partial class DeploymentTaskViewModel : ObservableObject
     public string OutcomeText => _original.LastOutcome switch
     {
         DeploymentTaskOutcome.Succeeded => "Succeeded",
-        DeploymentTaskOutcome.SucceededWithErrors => "Failed, ignored",
+        DeploymentTaskOutcome.FailedIgnored => "Failed, ignored",
         DeploymentTaskOutcome.Failed => "Failed",
         DeploymentTaskOutcome.Skipped => "Skipped",
         _ => "Not run yet",
@@ -413,12 +413,3 @@ public sealed partial class DeploymentTaskViewModel : ObservableObject
         RestartSqlServer = RestartSqlServer,
     };
 }
-
-/// <summary>A kind of task, as offered for a new task.</summary>
-public sealed record DeploymentTaskKindOption(DeploymentTaskKind Kind, string Name, string Description, string Icon);
-
-/// <summary>A certificate store: its name as Windows knows it, its friendly name, and when to use it.</summary>
-public sealed record StoreOption(string Name, string Label, string Hint);
-
-/// <summary>The choice of how a task applies to site bindings.</summary>
-public sealed record IisModeOption(IisDeploymentMode Mode, string Name);

@@ -143,7 +143,7 @@ public sealed partial class MainViewModel : ObservableObject
     partial void OnSearchTextChanged(string value) => CertificatesView.Refresh();
 
     public int ProblemCount =>
-        Certificates.Count(c => c.Health is CertificateHealth.Failed or CertificateHealth.Expiring or
+        Certificates.Count(c => c.Health is CertificateHealth.Error or CertificateHealth.RenewalDue or
             CertificateHealth.Expired);
 
     public string ThemeToggleText =>
@@ -293,10 +293,10 @@ public sealed partial class MainViewModel : ObservableObject
         await RunBusyAsync("Registering a Let's Encrypt account...", "Couldn't create the Let's Encrypt account", async () =>
         {
             await _client.CreateAccountAsync(new CreateAcmeAccountRequest(
-                Directory: "letsencrypt",
-                Staging: false,
+                CertificateAuthorityId: "letsencrypt",
+                IsStaging: false,
                 Email: QuickEmail.Trim(),
-                AgreeToTerms: true));
+                AgreeToTermsOfService: true));
 
             // The form is reset only after the agent accepts the account, so a failed request
             // keeps the email and the agreement box as entered.
@@ -446,7 +446,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // Every selection builds a new editor from the model, so unsaved edits to the previous
         // certificate are dropped.
-        Editor = value is null ? null : new CertificateEditorViewModel(value.Model);
+        Editor = value is null ? null : new CertificateEditorViewModel(value.Model, isNew: false);
         if (Editor is not null)
         {
             SelectOnlyAccount(Editor);
@@ -572,7 +572,7 @@ public sealed partial class MainViewModel : ObservableObject
 
             // Success can be true while single tasks failed, because a task set to continue on
             // error lets the rest run; those are counted apart so the user still gets a warning.
-            var tasksFailed = result.Certificate.DeploymentTasks.Count(t => t.LastOutcome == DeploymentTaskOutcome.Failed);
+            var tasksFailed = result.Certificate.DeploymentTasks.Count(t => t.LastOutcome == DeploymentTaskOutcome.FailedIgnored);
             StatusText = !result.Success
                 ? $"Deployment failed: {result.Error}"
                 : tasksFailed > 0
