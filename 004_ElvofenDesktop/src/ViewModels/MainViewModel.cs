@@ -81,14 +81,15 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
+    /// <summary>Whether the plan caps this server's certificates; the limit text shows only then.</summary>
+    public bool HasCertificateLimit => Management.Status?.CertificateLimit is not null;
+
     public bool IsOverCertificateLimit =>
         Management.Status?.CertificateLimit is { } limit && Certificates.Count > limit;
 
     private void OnCertificateLimitChanged()
     {
-        // Raised by name because no member with that name is shown here; the binding listens for
-        // it.
-        OnPropertyChanged("HasCertificateLimit");
+        OnPropertyChanged(nameof(HasCertificateLimit));
         OnPropertyChanged(nameof(CertificateLimitText));
         OnPropertyChanged(nameof(IsOverCertificateLimit));
     }

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace Elvofen.Desktop;
+
+public partial class UpdateWindow : Window
+{
+    public UpdateWindow()
+    {
+        InitializeComponent();
+    }
+}
