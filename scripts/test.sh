@@ -3,5 +3,8 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
+# The test ACME CA (pebble) on loopback.
+bash scripts/pebble.sh
+
 dotnet build Elvofen.sln
 dotnet test Elvofen.sln --no-build

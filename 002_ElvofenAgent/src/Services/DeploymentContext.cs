@@ -9,7 +9,7 @@ namespace Elvofen.Agent.Services;
 public sealed record DeploymentContext(
     ManagedCertificate Certificate,
     IssuedCertificate Issued,
-    string PreviousThumbprint,
+    string? PreviousThumbprint,
     string? AgentPfxPath,
     Func<string, string> Unprotect,
     AcmeLog Log);
