@@ -51,6 +51,8 @@ if ! curl -s -o /dev/null http://127.0.0.1:8055/; then
         -management 127.0.0.1:8055 >"$dir/challtestsrv.log" 2>&1 </dev/null &
 fi
 if ! curl -sf -o /dev/null https://localhost:14000/dir; then
+    # A pebble started from another checkout serves a certificate this one doesn't trust.
+    pkill -x pebble && sleep 1 || true
     PEBBLE_VA_NOSLEEP=1 setsid pebble -config "$dir/pebble-config.json" -dnsserver 127.0.0.1:8053 \
         >"$dir/pebble.log" 2>&1 </dev/null &
 fi

@@ -14,8 +14,9 @@ internal static class DataDirectory
         // Succeeds without error when the folder already exists.
         var info = Directory.CreateDirectory(path);
 
-        // Non-elevated runs rely on the parent's default ACL.
-        if (!IsElevated())
+        // Non-elevated runs rely on the parent's default ACL; outside Windows the folder's
+        // permissions are left as they are.
+        if (!OperatingSystem.IsWindows() || !IsElevated())
         {
             return;
         }
@@ -41,6 +42,7 @@ internal static class DataDirectory
         info.SetAccessControl(acl);
     }
 
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private static bool IsElevated()
     {
         using var identity = WindowsIdentity.GetCurrent();

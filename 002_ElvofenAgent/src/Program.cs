@@ -42,26 +42,38 @@ DataDirectory.Prepare(dataDirectory);
 
 // Named pipe as the only way to listen. Administrators and SYSTEM can attach; in
 // development the current user can as well.
-builder.WebHost.UseNamedPipes(o =>
+if (OperatingSystem.IsWindows())
 {
-    // Off so that access to the pipe comes from the PipeSecurity below rather than being limited
-    // to the account the service runs as.
-    o.CurrentUserOnly = false;
-    o.PipeSecurity = CreatePipeSecurity(builder.Environment.IsDevelopment());
-});
+    builder.WebHost.UseNamedPipes(o =>
+    {
+        // Off so that access to the pipe comes from the PipeSecurity below rather than being limited
+        // to the account the service runs as.
+        o.CurrentUserOnly = false;
+        o.PipeSecurity = CreatePipeSecurity(builder.Environment.IsDevelopment());
+    });
 
-builder.WebHost.ConfigureKestrel(k => k.ListenNamedPipe("elvofen-agent"));
+    builder.WebHost.ConfigureKestrel(k => k.ListenNamedPipe("elvofen-agent"));
+}
+else
+{
+    // Elsewhere NamedPipeClientStream reaches the pipe name through this Unix socket; a socket
+    // file left by an earlier run would block the bind.
+    var socket = Path.Combine(Path.GetTempPath(), "CoreFxPipe_elvofen-agent");
+    File.Delete(socket);
+    builder.WebHost.ConfigureKestrel(k => k.ListenUnixSocket(socket));
+}
 
 // Enums travel as their names in JSON rather than as numbers.
 builder.Services.ConfigureHttpJsonOptions(o =>
     o.SerializerOptions.Converters.Add(new JsonStringEnumConverter()));
 builder.Services.AddProblemDetails();
 
-// The data protection keyring is encrypted with this machine's DPAPI.
-builder.Services.AddDataProtection()
+// The data protection keyring is encrypted with this machine's DPAPI, which only Windows has.
+var dataProtection = builder.Services.AddDataProtection()
     .SetApplicationName("Elvofen.Agent")
-    .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataDirectory, "keys")))
-    .ProtectKeysWithDpapi(protectToLocalMachine: true);
+    .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataDirectory, "keys")));
+if (OperatingSystem.IsWindows())
+    dataProtection.ProtectKeysWithDpapi(protectToLocalMachine: true);
 
 var databasePath = Path.Combine(dataDirectory, "agent.db");
 builder.Services.AddDbContext<AgentDbContext>(o => o.UseSqlite($"Data Source={databasePath}"),
