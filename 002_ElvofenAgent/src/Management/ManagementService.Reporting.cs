@@ -51,10 +51,6 @@ public sealed partial class ManagementService
                     ["Management.CertificateLimit"] = answer.CertificateLimit?.ToString(CultureInfo.InvariantCulture),
                 }, ct);
 
-                // A full batch may have left entries behind; the reporter sends them straight away.
-                if (report.Log?.Count == ManagementRoutes.MaxLogEntriesPerReport)
-                    signal.Trigger();
-
                 return TimeSpan.FromSeconds(answer.NextReportSeconds);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
